@@ -1,0 +1,8 @@
+namespace MelviRix.iPQAnalyzer.AppManager
+{
+    public enum AuthorityFlags
+    {
+        Download,
+        Upload
+    }
+}
