@@ -260,6 +260,7 @@ namespace MelviRix.iPQAnalyzer
                     return true;
                 }
             serialNo = "";
+            productInfoData = new byte[20];
             return false;
         }
     }

@@ -131,6 +131,16 @@ namespace MelviRix.iPQAnalyzer.Tests
             Assert.Equal(new byte[] { 1, 1 }.Concat(new byte[18]), productInfo);
         }
 
+        [Fact]
+        public void OtherMachinesLicenceGivesOnlyTheTrialsRights()
+        {
+            string path = WriteLicence("0123456789ABCDEF0123456789ABCDEF", true, DateTime.MinValue);
+            byte[] productInfo; bool isDemo; DateTime dt; string license;
+            Assert.True(AuthorityManager.CheckAppRight(out productInfo, out isDemo, out dt, out license, path));
+            Assert.True(isDemo);
+            Assert.Equal(new byte[] { 1, 1 }.Concat(new byte[18]), productInfo);
+        }
+
         [Theory]
         [InlineData(-200, 0)]   // the trial period is over
         [InlineData(-10, 48)]   // the clock was set back since the last check
